@@ -19,13 +19,14 @@ namespace quickBooker
         /// <summary>
         /// Bit n means n days after today: TODAY is bit 0 and DAY7 is bit 6 (mask 0x7F).
         /// NEXT_POSSIBLE_DAYS is honoured only as the whole value. NOT_SPECIFIED puts no limit on
-        /// the day.
+        /// the day, and so does EVERY_DAY_ALL_TIME, which the page sends for "every day".
         /// </summary>
         public enum RELATIVE_DAYS
         {
             NOT_SPECIFIED = 0,
             TODAY = 1, TOMORROW = 2, DAY3 = 4, DAY4 = 8, DAY5 = 16, DAY6 = 32, DAY7 = 64,
-            NEXT_POSSIBLE_DAYS = 128
+            NEXT_POSSIBLE_DAYS = 128,
+            EVERY_DAY_ALL_TIME = 256
         }
 
         public static DateTime DateNotSpecifiedValue = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);

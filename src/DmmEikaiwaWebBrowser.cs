@@ -351,17 +351,19 @@ namespace quickBooker
             writeLog("request abort: " + req.getRequestInfo());
 
             /* do callback */
-            if (req.callback != null)
+            // Every request on the stack hears of the failure, so when a login pushed above a
+            // caller's request fails, that caller's callback is called too.
+            foreach (NaviRequest r in this.naviReqStack.ToArray())
             {
-                // The callback runs on the browser's thread, and this call blocks until it
-                // returns.
-                IAsyncResult aresult = this.BeginInvoke(new Action(() => req.callback(-1)));
-                this.EndInvoke(aresult);
+                if (r.callback != null)
+                {
+                    // The callback runs on the browser's thread, and this call blocks until it
+                    // returns.
+                    IAsyncResult aresult = this.BeginInvoke(new Action(() => r.callback(-1)));
+                    this.EndInvoke(aresult);
+                }
             }
 
-            // Only the top request's callback hears of the failure. Every request beneath it is
-            // dropped without its callback being called, so when a login pushed above a caller's
-            // request fails, that caller's callback is not called.
             this.naviReqStack.Clear();
         }
         private void finish()

@@ -122,9 +122,9 @@ namespace quickBooker
         {
             if (subBrowserStack.Count > 0)
             {
-                var ret = BeginInvoke(new Func<object>(() => {
-                    // The stack is checked again because it may have changed between BeginInvoke
-                    // and the delegate running.
+                return Invoke(new Func<object>(() => {
+                    // The stack is checked again because it may have changed between Invoke and
+                    // the delegate running.
                     if (subBrowserStack.Count == 0)
                     {
                         return null;
@@ -145,17 +145,15 @@ namespace quickBooker
                     }
                     return doc.InvokeScript(scriptName, args);
                 }));
-                return EndInvoke(ret);
             }
             if (webBrowserMain == null)
             {
                 return null;
             }
-            var r = BeginInvoke(new Func<object>(() =>
+            return Invoke(new Func<object>(() =>
             {
                 return webBrowserMain.Document.InvokeScript(scriptName, args);
             }));
-            return EndInvoke(r);
         }
         public void NewBrowser(string path, string callback)
         {

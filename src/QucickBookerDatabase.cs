@@ -647,9 +647,9 @@ namespace quickBooker
 
 				        cd.CommandText = string.Format(
                                 @"INSERT INTO booking
-                            (priority, booking_flag, teacher_id, from_time, to_time, weekday_flag, from_date, to_date)
+                            (priority, booking_flag, teacher_id, from_time, to_time, weekday_flag, from_date, to_date, relative_days)
                         VALUES
-                            ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7})",
+                            ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8})",
 				        bookingConfig.priority,
 				        (int)bookingConfig.booking_flag,
 				        bookingConfig.teacher_id,
@@ -657,7 +657,8 @@ namespace quickBooker
 				        to_time,
 				        bookingConfig.weekday_flag,
 				        from_date,
-				        to_date);
+				        to_date,
+				        (int)bookingConfig.relative_days);
 
 				        try
 				        {

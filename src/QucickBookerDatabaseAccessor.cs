@@ -96,6 +96,8 @@ namespace quickBooker
             // the thread's first step.
             status = TaskStatus.STARTING;
             accessorThread = new Thread(new ParameterizedThreadStart(this.dbAccesssor));
+            // A background thread, so the program ends when its window closes.
+            accessorThread.IsBackground = true;
             accessorThread.Start(databasePath);
         }
         /// <summary>

@@ -17,6 +17,7 @@ namespace quickBooker
             Booked = 1 << 0 | 1 << 1 | 1 << 2,
             Finished = 1 << 0 | 1 << 1 | 1 << 2 | 1 << 4,
             NoLecture = 1 << 6,
+            Unsearchable = 1 << 5,
             NotFound = -1
         }
 

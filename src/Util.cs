@@ -28,7 +28,7 @@ namespace quickBooker
             return false;
         }
 
-        public static string JsObjectGetProperty(object jsObject, string propertyName, object[] args)
+        public static string JsObjectGetProperty(object jsObject, string propertyName, object[] args = null)
         {
             try
             {

@@ -1,0 +1,58 @@
+using System.Linq;
+using quickBooker;
+using Xunit;
+
+namespace QuickBooker.Tests
+{
+    public class BackgroundTests
+    {
+        private static string LastStatus(Harness h)
+        {
+            return (string)h.form.Calls("setUpdateStatus").Last()[0];
+        }
+
+        [Fact]
+        public void UpdateProcessRunsAndIsSuspendedAndResumedByTheToggle()
+        {
+            Harness h = new Harness(init: true);
+            Assert.Equal("ready", (string)h.form.Calls("setUpdateStatus").First()[0]);
+            Harness.WaitFor(() => LastStatus(h) == "running");
+            // 初回の確認が終わると更新時刻と設定一覧が届く
+            Harness.WaitFor(() => h.form.Calls("setUpdateTime").Any() && h.form.Calls("clearBookingList").Any());
+
+            h.Call("func", "toggle_update_process");
+            Assert.Equal("suspending", LastStatus(h));
+            Harness.WaitFor(() => LastStatus(h) == "suspended");
+            Assert.Equal("suspended", h.Call("func", "get_update_status"));
+
+            h.Call("func", "toggle_update_process");
+            Assert.Equal("ready", LastStatus(h));
+            Harness.WaitFor(() => LastStatus(h) == "running");
+            Assert.Equal("running", h.Call("func", "get_update_status"));
+        }
+
+        [Fact]
+        public void LoginAccountIsCheckedAndThePasswordCanBeRemoved()
+        {
+            Harness h = new Harness(init: true);
+            h.Call("func", "check_login_account", "login_id", "me@example.org", "login_password", "secret");
+            Assert.Equal("me@example.org", h.context.getConfig("login_id"));
+            Assert.Equal("secret", h.context.getConfig("login_password"));
+            // このマシンのブラウザは何も読み込まないので、確認は時間切れで失敗する
+            Harness.WaitFor(() => h.form.Calls("setLoginCheckResult").Any(), 30);
+            Assert.Equal(-1, (int)h.form.Calls("setLoginCheckResult").Single()[0]);
+
+            h.Call("func", "remove_login_account");
+            Assert.Equal("", h.context.getConfig("login_password"));
+            Assert.Equal("me@example.org", h.context.getConfig("login_id"));
+        }
+
+        [Fact]
+        public void StudentInfoUpdateWithoutAnAccountFailsAtOnce()
+        {
+            Harness h = new Harness(init: true);
+            Assert.False(h.context.updateStudentInfo().Result);
+            Assert.Equal(h.context.getNextBookableDate(), new LessonTime(System.DateTime.Now).getDate());
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using quickBooker;
+using Xunit;
+
+namespace QuickBooker.Tests
+{
+    public class StartTests
+    {
+        private static void RunMain()
+        {
+            typeof(FormBooking).Assembly.GetType("quickBooker.Program")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        private static void Click(FormBooking form, string handler)
+        {
+            form.Invoke(new Action(() => typeof(FormBooking).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { null, EventArgs.Empty })));
+        }
+
+        [Fact]
+        public void ProgramStartsOnceWithItsWindowAndTrayIconAndEndsFromTheTray()
+        {
+            string dataDir = Ui.NewDataDir();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
+            string logDir = Path.Combine(dataDir, "DEBooker", "log");
+            Directory.CreateDirectory(logDir);
+            File.WriteAllText(Path.Combine(logDir, "fvrtchr.log"), "previous run\n");
+
+            Thread main = new Thread(RunMain);
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            FormBooking form = null;
+            Harness.WaitFor(() => (form = Application.OpenForms.OfType<FormBooking>().FirstOrDefault()) != null && form.Visible);
+
+            Assert.Equal("previous run\n", File.ReadAllText(Path.Combine(logDir, "fvrtchr1.log")));
+            Assert.Contains("System start.", File.ReadAllText(Path.Combine(logDir, "fvrtchr.log")));
+            Assert.True(((NotifyIcon)Harness.Field(form, "notifyIconQb")).Visible);
+
+            // 二重起動
+            Assert.Equal(new List<string> { "すでに起動されています。" }, Ui.ClosingMessageBoxes(RunMain));
+
+            // 閉じるとタスクトレイに隠れる
+            form.Invoke(new Action(form.Close));
+            Assert.False(form.Visible);
+            Assert.True(main.IsAlive);
+            Click(form, "ToolStripMenuItemShow_Click");
+            Assert.True(form.Visible);
+
+            Click(form, "ToolStripMenuItemClose_Click");
+            Assert.True(main.Join(10000));
+        }
+    }
+}
