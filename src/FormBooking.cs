@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using System.Windows.Threading;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -42,7 +41,7 @@ namespace quickBooker
         private javaScriptCommunicator jsCom;
         private ScriptProcessor processor;
 
-        private DispatcherTimer timer;
+        private Timer timer;
         private bool advertisementFlag = false;
         private string adUrl = defaultAdUrl;
         private string adImageLocation = defaultAdImageLocation;
@@ -284,10 +283,10 @@ namespace quickBooker
                 pictureBoxAd.ImageLocation = adImageLocation;
                 pictureBoxAd.SizeMode = PictureBoxSizeMode.AutoSize;
 
-                timer = new DispatcherTimer();
+                timer = new Timer();
                 // 600 seconds, so the ad is refreshed every 10 minutes, but only while the window
                 // is visible and not minimized.
-                timer.Interval = TimeSpan.FromSeconds(adChangeInterval);
+                timer.Interval = adChangeInterval * 1000;
                 timer.Tick += updateAdvertisement;
                 timer.Start();
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Threading;
 using System.IO;
 using System.Net.Http;
 using System.Web;
@@ -25,7 +24,7 @@ namespace quickBooker
 
         BookingStatusChecker statusChecker;
 
-        DispatcherTimer intervalTimer;
+        Timer intervalTimer;
 
         public qbDummyScript(BrowserForm form)
         {
@@ -78,10 +77,10 @@ namespace quickBooker
             statusChecker.start();
 
             // インターバルタイマでタスクを定期起動
-            intervalTimer = new DispatcherTimer();
-            // A DispatcherTimer ticks on the thread that created it. Maintenance and the licence
+            intervalTimer = new Timer();
+            // A Windows Forms timer ticks on the thread that created it. Maintenance and the licence
             // refresh therefore run on that thread, once a minute.
-            intervalTimer.Interval = TimeSpan.FromMinutes(1);
+            intervalTimer.Interval = 60 * 1000;
             intervalTimer.Tick += new EventHandler(this.intervalTimerHandler);
             intervalTimer.Start();
 
@@ -106,9 +105,9 @@ namespace quickBooker
 
             string result = Path.Combine(Util.GetAppSettingPath(), DOWNLOAD_DATA_DIR);
             string localPath = u.LocalPath.Replace("/", "\\");
-            // The trailing backslash makes the prefix check below reject sibling directories whose
+            // The trailing separator makes the prefix check below reject sibling directories whose
             // names only start with "dl", such as "dl2".
-            string baseDir = Path.GetFullPath(result).TrimEnd('\\') + "\\";
+            string baseDir = Path.GetFullPath(result).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             result = result + localPath;
             // GetFullPath resolves ".." segments, so a URL path that climbs out of the download
             // directory is caught here. The check ignores case because Windows paths do.

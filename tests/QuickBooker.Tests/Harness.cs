@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using PageStub;
 using quickBooker;
 
 namespace QuickBooker.Tests
@@ -16,27 +16,13 @@ namespace QuickBooker.Tests
     /// </summary>
     static class Ui
     {
-        private static Control marshal;
+        private static UiThread thread;
 
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewDataDir());
             QuickBookerOperationLog.logInit();
-            // The thread touches no static of this class, which is still being initialized.
-            ManualResetEvent ready = new ManualResetEvent(false);
-            Control control = null;
-            Thread thread = new Thread(() =>
-            {
-                control = new Control();
-                control.CreateControl();
-                ready.Set();
-                Application.Run();
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.WaitOne();
-            marshal = control;
+            thread = new UiThread();
         }
 
         public static string NewDataDir()
@@ -48,12 +34,12 @@ namespace QuickBooker.Tests
 
         public static T Run<T>(Func<T> func)
         {
-            return (T)marshal.Invoke(func);
+            return thread.Run(func);
         }
 
         public static void Run(Action action)
         {
-            marshal.Invoke(action);
+            thread.Run(action);
         }
 
         /// <summary>
@@ -135,43 +121,6 @@ namespace QuickBooker.Tests
     }
 
     /// <summary>
-    /// A page's call object: one property a field, read by name as the program reads the page's.
-    /// </summary>
-    static class JsObject
-    {
-        private static ModuleBuilder module = AppDomain.CurrentDomain
-            .DefineDynamicAssembly(new AssemblyName("PageObjects"), AssemblyBuilderAccess.Run)
-            .DefineDynamicModule("PageObjects");
-        private static int count = 0;
-
-        /// <summary>Takes names and values in turn.</summary>
-        public static object Make(params object[] fields)
-        {
-            TypeBuilder type = module.DefineType("PageObject" + Interlocked.Increment(ref count), TypeAttributes.Public);
-            FieldBuilder values = type.DefineField("values", typeof(object[]), FieldAttributes.Public);
-            object[] data = new object[fields.Length / 2];
-            for (int i = 0; i < data.Length; i++)
-            {
-                string name = (string)fields[2 * i];
-                data[i] = fields[2 * i + 1];
-                MethodBuilder getter = type.DefineMethod("get_" + name,
-                    MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig, typeof(object), Type.EmptyTypes);
-                ILGenerator il = getter.GetILGenerator();
-                il.Emit(OpCodes.Ldarg_0);
-                il.Emit(OpCodes.Ldfld, values);
-                il.Emit(OpCodes.Ldc_I4, i);
-                il.Emit(OpCodes.Ldelem_Ref);
-                il.Emit(OpCodes.Ret);
-                type.DefineProperty(name, PropertyAttributes.None, typeof(object), null).SetGetMethod(getter);
-            }
-            Type built = type.CreateType();
-            object o = Activator.CreateInstance(built);
-            built.GetField("values").SetValue(o, data);
-            return o;
-        }
-    }
-
-    /// <summary>
     /// The program as FormBooking joins it, on a data folder of its own, with the page recorded.
     /// </summary>
     class Harness
@@ -211,6 +160,16 @@ namespace QuickBooker.Tests
         {
             object jsObject = JsObject.Make(fields);
             return Ui.ClosingMessageBoxes(() => processor.call(jsObject));
+        }
+
+        /// <summary>The program's current log, read without getting in the way of its writes.</summary>
+        public static string ReadLog(string path = null)
+        {
+            path = path ?? (string)typeof(QuickBookerOperationLog).GetField("logFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 20)

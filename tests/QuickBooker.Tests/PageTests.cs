@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using PageStub;
 using quickBooker;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace QuickBooker.Tests
             h.context.setTeacher(new Teacher { teacher_id = 7, name = "Ben \"B\"", name_ja = "ベン", image_path = @"C:\dl\teacher\7.jpg" });
 
             h.Call("func", "select_teacher", "callback", "teacherSelected");
-            h.Call("func", "return_to_caller", "callback", "teacherSelected", "parameter", JsObject.Make("length", 1, "0", "7"));
+            h.Call("func", "return_to_caller", "callback", "teacherSelected", "parameter", JsObject.Array("7"));
             h.Call("func", "select_teacher", "callback", "teacherSelected");
             h.Call("func", "restore_caller");
             Assert.Equal(new List<string> { "new teacher.html teacherSelected", "close", "new teacher.html teacherSelected", "close" }, h.form.browsers);

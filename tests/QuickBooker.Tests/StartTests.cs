@@ -40,7 +40,7 @@ namespace QuickBooker.Tests
             Harness.WaitFor(() => (form = Application.OpenForms.OfType<FormBooking>().FirstOrDefault()) != null && form.Visible);
 
             Assert.Equal("previous run\n", File.ReadAllText(Path.Combine(logDir, "fvrtchr1.log")));
-            Assert.Contains("System start.", File.ReadAllText(Path.Combine(logDir, "fvrtchr.log")));
+            Assert.Contains("System start.", Harness.ReadLog(Path.Combine(logDir, "fvrtchr.log")));
             Assert.True(((NotifyIcon)Harness.Field(form, "notifyIconQb")).Visible);
 
             // 二重起動
