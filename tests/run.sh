@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/QuickBooker.Tests -nologo -v quiet
+dotnet build stubs/page -nologo -v quiet
 export MONO_IOMAP=all
 
 work=$(mktemp -d)

@@ -99,14 +99,5 @@ namespace QuickBooker.Tests
             Assert.Null(h.Call("func", "open_license_key_dialog"));
             Assert.Equal("", h.context.getConfig("license_key"));
         }
-
-        [Fact]
-        public void BackendButtonShowsAndHidesTheBackgroundBrowser()
-        {
-            Harness h = new Harness(init: true);
-            Ui.Run(() => h.processor.send("showBrowser"));
-            Ui.Run(() => h.processor.send("hideBrowser"));
-            Assert.Equal(new List<string> { "add DmmEikaiwaWebBrowser", "close" }, h.form.browsers);
-        }
     }
 }

@@ -56,5 +56,33 @@ namespace QuickBooker.Tests
             Click(form, "ToolStripMenuItemClose_Click");
             Assert.True(main.Join(10000));
         }
+
+        [Fact]
+        public void HiddenKeySequenceShowsTheBackendButtonWhichShowsAndHidesTheBackgroundBrowser()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Ui.NewDataDir());
+            FormBooking form = Ui.Run(() => { FormBooking f = new FormBooking(); f.Show(); return f; });
+            Button backend = (Button)Harness.Field(form, "buttonComBrowser");
+            MethodInfo keyDown = typeof(FormBooking).GetMethod("webBrowserMain_PreviewKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
+            Ui.Run(() =>
+            {
+                Assert.False(backend.Visible);
+                // 1 回の押下で PreviewKeyDown は 2 回届く
+                foreach (Keys key in new[] { Keys.W, Keys.W, Keys.W, Keys.OemPeriod, Keys.F, Keys.C, Keys.L, Keys.OemPeriod, Keys.J, Keys.P })
+                {
+                    keyDown.Invoke(form, new object[] { null, new PreviewKeyDownEventArgs(key) });
+                    keyDown.Invoke(form, new object[] { null, new PreviewKeyDownEventArgs(key) });
+                }
+                Assert.True(backend.Visible);
+            });
+
+            Click(form, "buttonComBrowser_Click");
+            Ui.Run(() => Assert.Single(form.Controls.OfType<WebBrowser>(), b => b.GetType().Name == "DmmEikaiwaWebBrowser"));
+            Assert.Equal("Frontend", backend.Text);
+            Click(form, "buttonComBrowser_Click");
+            Ui.Run(() => Assert.DoesNotContain(form.Controls.OfType<WebBrowser>(), b => b.GetType().Name == "DmmEikaiwaWebBrowser"));
+            Assert.Equal("Backend", backend.Text);
+            Ui.Run(() => form.Dispose());
+        }
     }
 }
