@@ -34,10 +34,16 @@ namespace QuickBooker.Tests
             File.WriteAllText(Path.Combine(logDir, "fvrtchr.log"), "previous run\n");
 
             Thread main = new Thread(RunMain);
+            // A failing test leaves the window running; it must not keep the test run alive.
+            main.IsBackground = true;
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             FormBooking form = null;
-            Harness.WaitFor(() => (form = Application.OpenForms.OfType<FormBooking>().FirstOrDefault()) != null && form.Visible);
+            // Visible and Created turn true while the window is still being made on the program's
+            // thread. Until that ends, Mono's Invoke runs a call on the caller's thread, where
+            // Close does nothing.
+            Harness.WaitFor(() => (form = Application.OpenForms.OfType<FormBooking>().FirstOrDefault()) != null && form.InvokeRequired);
+            Assert.True(form.Visible);
 
             Assert.Equal("previous run\n", File.ReadAllText(Path.Combine(logDir, "fvrtchr1.log")));
             Assert.Contains("System start.", Harness.ReadLog(Path.Combine(logDir, "fvrtchr.log")));
