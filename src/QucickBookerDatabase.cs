@@ -697,8 +697,8 @@ namespace quickBooker
 	        return booking_id;
         }
         /// <summary>
-        /// Does not renumber. A gap remains in the priorities until reorderBooking runs again, and
-        /// changeBookingPriority's index calculation assumes there is none.
+        /// Renumbers the rest afterwards, so the priorities stay 10, 20, 30… as
+        /// changeBookingPriority's index calculation assumes.
         /// </summary>
         public int deleteBookingConfig(int bookingId)
         {
@@ -722,6 +722,8 @@ namespace quickBooker
 			        }
 		        }
 	        }
+
+	        reorderBooking();
 
 	        return res;
         }

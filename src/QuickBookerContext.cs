@@ -388,7 +388,7 @@ namespace quickBooker
         public void playSound()
         {
             string soundFile = getConfig("audio_file");
-            if (soundFile.Length == 0)
+            if (!File.Exists(soundFile))
             {
                 return;
             }

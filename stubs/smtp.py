@@ -36,7 +36,8 @@ def main():
     def authenticate(server, session, envelope, mechanism, auth_data):
         ok = (isinstance(auth_data, LoginPassword) and auth_data.login.decode() == args.user
               and auth_data.password.decode() == args.password)
-        return AuthResult(success=ok)
+        # handled=False: the server itself sends the refusal (535) to a wrong login.
+        return AuthResult(success=ok, handled=False)
 
     controller = Controller(Printer(), hostname="127.0.0.1", port=args.port, authenticator=authenticate,
                             auth_required=True, auth_require_tls=False)

@@ -43,6 +43,9 @@ namespace QuickBooker.Tests
             h.Call("func", "delete_booking_config", "booking_id", anna.booking_id.ToString());
             Assert.Equal(new List<int> { 2, 3 }, Order(h));
             Assert.Equal("default.html", h.form.navigations.Last());
+            // 削除の後も先頭の設定を下へ移せる
+            h.Call("func", "set_booking_priority", "booking_id", h.context.getBookingList()[0].booking_id.ToString(), "index", "1");
+            Assert.Equal(new List<int> { 3, 2 }, Order(h));
 
             h.Call("func", "booking_config", "booking_id", three.ToString());
             Assert.Equal("config.html?booking_id=" + three, h.form.navigations.Last());

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using quickBooker;
@@ -138,15 +139,17 @@ namespace QuickBooker.Tests
         }
 
         [Fact]
-        public void MailThatCannotBeSentIsToldToTheUser()
+        public void AMissingSoundFileIsSkippedAndMailThatCannotBeSentIsToldToTheUser()
         {
             Harness h = new Harness();
             h.CallClosingBoxes(EveryDayRule("1"));
+            h.context.setConfig("audio_file", Path.Combine(h.dataDir, "gone.wav"));
             h.context.setConfig("mail_to", "user@example.org");
             h.context.setConfig("mail_from", "booker@example.org");
             h.context.setConfig("smtp_server", "127.0.0.1");
             h.context.setConfig("smtp_port", "1");
             h.context.setTeacherScheduleStatusList(TEACHER, Slots(Schedule.STATUS.Available, Schedule.STATUS.Booked));
+            Assert.Single(h.form.messages, m => m.EndsWith("のレッスンが予約可能になりました"));
             Assert.Single(h.form.messages, m => m.StartsWith("1:メールを送信できませんでした"));
         }
     }
