@@ -35,6 +35,9 @@ namespace QuickBooker.Tests
         public void LoginAccountIsCheckedAndThePasswordCanBeRemoved()
         {
             Harness h = new Harness(init: true);
+            // 更新処理の初回の生徒情報更新 (アカウント未保存で失敗する) が終わってから確認を始める
+            object checker = Harness.Field(Harness.Field(h.processor, "dummyScriptProcessor"), "statusChecker");
+            Harness.WaitFor(() => (long)Harness.Field(checker, "lastStudentInfoCheckTickSecond") != 0);
             h.Call("func", "check_login_account", "login_id", "me@example.org", "login_password", "secret");
             Assert.Equal("me@example.org", h.context.getConfig("login_id"));
             Assert.Equal("secret", h.context.getConfig("login_password"));
