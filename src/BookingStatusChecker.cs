@@ -83,7 +83,8 @@ namespace quickBooker
             if (null == checkBookingTask)
             {
                 checkEnabled = true;
-                checkBookingTask = Task.Factory.StartNew(new Action(this.updateBookingStatus));
+                // Task.Run unwraps the loop's Task, so stop() waits until the loop has ended.
+                checkBookingTask = Task.Run(new Func<Task>(this.updateBookingStatus));
             }
         }
         /// <summary>
@@ -163,7 +164,7 @@ namespace quickBooker
         /// <summary>
         /// 定期的に呼び出される処理
         /// </summary>
-        private async void updateBookingStatus()
+        private async Task updateBookingStatus()
         {
             // With "/maintmode" the loop starts suspended, and no update runs until resume() is
             // called.
@@ -262,8 +263,7 @@ namespace quickBooker
                         studentStatusCheckFailCount++;
                     }
 
-                    // Set for both success and failure. An exception skips this line and the fail
-                    // count, so the next pass, about 5 s later, tries again.
+                    // Set for both success and failure. An exception counts as a failure too.
                     lastStudentInfoCheckTickSecond = currentTickSecond;
 
                 }
@@ -271,6 +271,8 @@ namespace quickBooker
                 {
                     writeLog( "error to update student infomation" );
                     writeLog( e.ToString() );
+                    studentStatusCheckFailCount++;
+                    lastStudentInfoCheckTickSecond = currentTickSecond;
                 }
             }
         }
@@ -393,7 +395,7 @@ namespace quickBooker
                     hour = 1 + (i / 2);
                 }
                 int minute;
-                if (replaced.Length < 2 || !Int32.TryParse(hours[1], out minute))
+                if (hours.Length < 2 || !Int32.TryParse(hours[1], out minute))
                 {
                     minute = (i % 2 == 0 ? 0 : 30);
                 }
@@ -426,9 +428,10 @@ namespace quickBooker
                             Int32 curYear = DateTime.Now.Year;
                             Int32 targetMonth = Int32.Parse(m.Groups[1].Value);
                             Int32 targetDate = Int32.Parse(m.Groups[2].Value);
-                            DateTime prevYear = new DateTime(curYear - 1, targetMonth, targetDate);
-                            DateTime currentYear = new DateTime(curYear, targetMonth, targetDate);
-                            DateTime nextYear = new DateTime(curYear + 1, targetMonth, targetDate);
+                            // February 29 becomes February 28 in a year that has no such day.
+                            DateTime prevYear = new DateTime(curYear - 1, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(curYear - 1, targetMonth)));
+                            DateTime currentYear = new DateTime(curYear, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(curYear, targetMonth)));
+                            DateTime nextYear = new DateTime(curYear + 1, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(curYear + 1, targetMonth)));
 
                             // The year is whichever of last, this or next year puts the month-day
                             // closest to now. For example, near year end, a month-day three days

@@ -222,14 +222,22 @@ namespace quickBooker
 
                 // MinValue marks that no navigation has been seen yet. OnNavigating overwrites it.
                 // The task below waits for the first navigation, then for 3 quiet seconds with no
-                // further navigation, before the form is filled in. Neither wait has an upper
-                // bound of its own.
+                // further navigation, before the form is filled in. When no navigation comes
+                // within NAVIGATION_TIMEOUT_SECOUND seconds, the request stack is aborted.
                 lastJavascriptLoadTime = DateTime.MinValue;
 
                 var javascriptLoadAwaitTask = Task.Run(() =>
                 {
                     writeLog("Wait for stating javascript execution : " + e.Url.ToString());
-                    while (lastJavascriptLoadTime == DateTime.MinValue) Thread.Sleep(1);
+                    DateTime waitStartTime = DateTime.Now;
+                    while (lastJavascriptLoadTime == DateTime.MinValue
+                        && DateTime.Now - waitStartTime < TimeSpan.FromSeconds(NAVIGATION_TIMEOUT_SECOUND)) Thread.Sleep(1);
+                    if (lastJavascriptLoadTime == DateTime.MinValue)
+                    {
+                        writeLog("Navigation Timeout");
+                        this.abort();
+                        return;
+                    }
 
                     writeLog("Javascript execution started : " + e.Url.ToString());
                     while (DateTime.Now - lastJavascriptLoadTime < TimeSpan.FromSeconds(3)) Thread.Sleep(1);
@@ -259,7 +267,10 @@ namespace quickBooker
         private void prepareNavigate()
         {
             DateTime NavigationStartTime = DateTime.Now;
-            this.documentCompleteEvent = new ManualResetEvent(false);
+            // The watcher keeps its own event, so a later navigation's event is neither waited on
+            // nor cleared by it.
+            ManualResetEvent completeEvent = new ManualResetEvent(false);
+            this.documentCompleteEvent = completeEvent;
 
             // Watches the current navigation. It checks once a second and aborts the whole request
             // stack once more than NAVIGATION_TIMEOUT_SECOUND seconds pass without
@@ -267,7 +278,7 @@ namespace quickBooker
             Task<bool> t2 = Task.Run(() =>
             {
                 TimeSpan span = new TimeSpan(/*hour*/0, /*minute*/0,/*second*/DmmEikaiwaWebBrowser.NAVIGATION_TIMEOUT_SECOUND);
-                while (documentCompleteEvent.WaitOne(1000) == false)
+                while (completeEvent.WaitOne(1000) == false)
                 {
                     if ((DateTime.Now - NavigationStartTime) > span)
                     {
@@ -276,7 +287,7 @@ namespace quickBooker
                         break;
                     }
                 }
-                documentCompleteEvent = null;
+                Interlocked.CompareExchange(ref documentCompleteEvent, null, completeEvent);
                 return true;
             });
         }
@@ -784,6 +795,11 @@ namespace quickBooker
             }
 
             HtmlElement myTopElement = doc.GetElementById("member_top");
+            if (myTopElement == null)
+            {
+                writeLog("member_top not found in top page.");
+                return info;
+            }
             foreach (HtmlElement elm in myTopElement.GetElementsByTagName("ul"))
             {
                 if (elm.GetAttribute("className") == "book_teachers")

@@ -169,6 +169,11 @@ namespace quickBooker
                 subBrowser.Document.InvokeScript("setCallBack", new object[] { callback });
                 webBrowserMain.Visible = false;
             };
+            if (subBrowserStack.Count > 0)
+            {
+                //一個前のサブブラウザを隠す
+                subBrowserStack.Peek().Visible = false;
+            }
             subBrowserStack.Push(subBrowser);
             
         }
@@ -231,6 +236,7 @@ namespace quickBooker
             {
                 //ネットワーク接続ができないこともままある
             }
+            http.Dispose();
 
             string img = adInfo.ContainsKey("image") ? adInfo["image"] : "";
             string _adUrl = adInfo.ContainsKey("url") ? adInfo["url"] : "";

@@ -132,6 +132,7 @@ namespace quickBooker
                                 teacher_id      INTEGER NOT NULL
                             ,   start_time      TIMESTAMP
                             ,   booked_time      TIMESTAMP
+                            ,   booking_id      INTEGER
                             ,   PRIMARY KEY(teacher_id, start_time)
                             );
                         ";
@@ -158,8 +159,8 @@ namespace quickBooker
                             );
                         ";
 
-			        // Errors here are logged and not rethrown, so initDatabase still returns 0 in
-			        // this case.
+			        // Errors here are logged and rethrown, so initDatabase returns -1 in this
+			        // case.
 			        try
 			        {
 				        cd.ExecuteNonQuery();
@@ -167,6 +168,7 @@ namespace quickBooker
 			        catch(Exception e)
 			        {
 				        writeLog("createDatabase: " + e.ToString());
+				        throw;
 			        }
 		        }
 	        }
@@ -193,14 +195,13 @@ namespace quickBooker
 				        try
 				        {
 					        cd.ExecuteNonQuery();
+					        t.Commit();
 				        }
 				        catch(Exception e)
 				        {
 					        writeLog("truncateAllTable: " + e.ToString());
 				        }
 			        }
-
-			        t.Commit();
 		        }
 
 		        // VACUUM cannot run inside a transaction or while statements are pending on the
@@ -395,6 +396,7 @@ namespace quickBooker
 
                             list.Add(sch);
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -425,6 +427,7 @@ namespace quickBooker
                         {
                             status = (Schedule.STATUS)tmp;
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -501,6 +504,7 @@ namespace quickBooker
                             DateTime.TryParse(sqlite_datareader["update_time_str"].ToString(), out log.update_time);
                             list.Add(log);
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -667,6 +671,7 @@ namespace quickBooker
 				        catch(Exception e)
 				        {
 					        writeLog("registerBookingConfig(insert): " + e.ToString());
+					        return -1;
 				        }
 
 				        // After a successful insert, sqlite_sequence holds the id that
@@ -681,6 +686,7 @@ namespace quickBooker
 					        {
 						        int.TryParse(sqlite_datareader.GetValue(0).ToString(), out booking_id);
 					        }
+					        sqlite_datareader.Close();
 				        }
 				        catch(Exception e)
 				        {
@@ -758,6 +764,7 @@ namespace quickBooker
 
 					        priority += priorityGap;
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -832,6 +839,7 @@ namespace quickBooker
 					        Booking bk = new Booking(sqlite_datareader);
 					        list.Add(bk);
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -870,6 +878,7 @@ namespace quickBooker
 				        {
 					        bk = new Booking(sqlite_datareader);
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -918,6 +927,7 @@ namespace quickBooker
 				        {
 					        bk = new Booking(sqlite_datareader);
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -954,6 +964,7 @@ namespace quickBooker
 					        teaher_data.image_path = sqlite_datareader["image_path"].ToString();
 					        teaher_data.teacher_status = Convert.ToInt32(sqlite_datareader["teacher_status"].ToString());
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch(Exception e)
 			        {
@@ -1035,6 +1046,7 @@ namespace quickBooker
 				        {
 					        ret = sqlite_datareader["config_value"].ToString();
 				        }
+				        sqlite_datareader.Close();
 			        }
 			        catch (Exception e) 
 			        {

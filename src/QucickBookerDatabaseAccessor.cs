@@ -66,6 +66,10 @@ namespace quickBooker
         /// </summary>
         private object databaseSync = new Object();
         /// <summary>
+        /// 再起動の同期オブジェクト
+        /// </summary>
+        private object restartSync = new Object();
+        /// <summary>
         /// コンストラクタ
         /// </summary>
         /// <param name="dbpath">DBへのパス</param>
@@ -106,11 +110,12 @@ namespace quickBooker
         private void stopDatabaseAccessTask()
         {
             // The worker reads status only between requests and after each wait of up to 500 ms.
-            // This poll therefore returns once the current request and loop pass are done.
+            // This poll therefore returns once the current request and loop pass are done, or
+            // once the thread has ended, should it set STOPPED just before STOPPING is written.
             if (status != TaskStatus.STOPPED)
             {
                 status = TaskStatus.STOPPING;
-                while (status != TaskStatus.STOPPED)
+                while (status != TaskStatus.STOPPED && accessorThread.IsAlive)
                 {
                     Thread.Sleep(100);
                 }
@@ -179,13 +184,14 @@ namespace quickBooker
             {
                 // Reached when waitForRequestCompleted aborts this thread. The runtime rethrows
                 // ThreadAbortException at the end of this block, so STOPPED has to be set here.
-                // The line after the try only runs on a normal loop exit.
+                // The lines after the try only run on a normal loop exit.
                 writeLog("Database access task aborted.");
                 // abort後の処理
                 db.closeDatabase();
                 status = TaskStatus.STOPPED;
             }
             // 終了時処理
+            db.closeDatabase();
             status = TaskStatus.STOPPED;
         }
 
@@ -196,24 +202,29 @@ namespace quickBooker
         /// <returns></returns>
         private Boolean waitForRequestCompleted(DatabaseRequest req)
         {
+            Thread worker = accessorThread;
             Boolean res = req.wait();
 
             // A timeout is taken to mean the worker is stuck in its current request. The thread is
             // aborted and a new one is started on the same db and queue, so requests still queued
             // run on the new thread. The RUNNING check avoids a restart while a stop is already
-            // under way.
-            if (res == false && this.status == TaskStatus.RUNNING)
+            // under way. Callers that time out together restart the worker they waited on once;
+            // the others find it already replaced.
+            lock (restartSync)
             {
-                writeLog("restarting Database access task");
-                accessorThread.Abort();
-                writeLog("waiting for Database access task stopped");
-                // Abort raises ThreadAbortException in the worker, and this wait lasts until its
-                // catch block sets STOPPED.
-                this.stopDatabaseAccessTask();
-                writeLog("previous Database access task was stopped");
-                this.startDatabaseAccessTask();
+                if (res == false && this.status == TaskStatus.RUNNING && accessorThread == worker)
+                {
+                    writeLog("restarting Database access task");
+                    accessorThread.Abort();
+                    writeLog("waiting for Database access task stopped");
+                    // Abort raises ThreadAbortException in the worker, and this wait lasts until its
+                    // catch block sets STOPPED.
+                    this.stopDatabaseAccessTask();
+                    writeLog("previous Database access task was stopped");
+                    this.startDatabaseAccessTask();
 
-                writeLog("restarted Database access task");
+                    writeLog("restarted Database access task");
+                }
             }
 
             return res;

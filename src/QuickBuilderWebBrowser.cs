@@ -265,6 +265,11 @@ namespace quickBooker
             }
 
             HtmlElement memberTopElement = doc.GetElementById("member_top");
+            if (memberTopElement == null)
+            {
+                writeLog("member_top not found in top page.");
+                return stuinfo;
+            }
             foreach (HtmlElement elem in memberTopElement.GetElementsByTagName("ul"))
             {
                 if (elem.GetAttribute("className") == "book_teachers")
@@ -296,7 +301,8 @@ namespace quickBooker
 
         public int logout()
         {
-            int result = -1;
+            // 0 when logged out, or when no login was found to end.
+            int result = 0;
             IAsyncResult invokeResult = BeginInvoke(new Action(() =>
             {
                 lock (browserSync)
@@ -307,6 +313,7 @@ namespace quickBooker
                         {
                             writeLog("navigation fail: http://eikaiwa.dmm.com/");
                             result = -1;
+                            return;
                         }
                         StudentInfo stuinfo = parseTopPage();
                         if (stuinfo.logoutUrl != null && stuinfo.logoutUrl.Length > 0)
@@ -386,7 +393,8 @@ namespace quickBooker
             }
             QuickBookerOperationLog.writeDownloadFile(DocumentText, "loginPage.html");
 
-            HtmlElementCollection forms = document.GetElementsByTagName("FORM");
+            // The login page's own document, not the top page's read above.
+            HtmlElementCollection forms = Document.GetElementsByTagName("FORM");
             if (forms.Count == 0)
             {
                 writeLog("login Form not found.");

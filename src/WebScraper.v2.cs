@@ -41,13 +41,17 @@ namespace quickBooker
         /// </summary>
         public async Task fetch( string url )
         {
-            var http = new HttpClient();
-            content = await http.GetStringAsync(url); 
+            using (var http = new HttpClient())
+            {
+                content = await http.GetStringAsync(url);
+            }
         }
         public void load( string filePath )
         {
-            StreamReader reader = new StreamReader( filePath );
-            content = reader.ReadToEnd();
+            using (StreamReader reader = new StreamReader( filePath ))
+            {
+                content = reader.ReadToEnd();
+            }
         }
         /// <summary>
         /// Keeps both markers. For example, "xxABcdEFyy" with "AB" and "EF" gives start 2, end 6
@@ -108,9 +112,9 @@ namespace quickBooker
         public string removeTopLevelTag()
         {
             string tag = "";
-            // Only a tag with a space inside matches. Group 2 is greedy, so it ends at the last
-            // fitting space, not the first.
-            Regex rTag = new Regex(@"[^<]*(<(.*) [^>]*>)", RegexOptions.IgnoreCase);
+            // Only a tag with a space inside matches. Group 2 is the tag name, which ends at the
+            // first space.
+            Regex rTag = new Regex(@"[^<]*(<([^ >]*) [^>]*>)", RegexOptions.IgnoreCase);
             Match m = rTag.Match(content);
             if (m.Success)
             {
@@ -127,7 +131,8 @@ namespace quickBooker
                 // close tag "..../>" 
                 else if( aTag.EndsWith("/>"))
                 {
-                    content = content.Substring(aTag.Length);
+                    // Drops the leading text together with the tag.
+                    content = content.Substring(m.Groups[0].Length);
                 }
                 // open tag 
                 else
@@ -246,7 +251,8 @@ namespace quickBooker
         }
         
         /// <summary>
-        /// Returns the text, comment or tag element at startPos, or null at or past the end.
+        /// Returns the text, comment or tag element at startPos, or null at or past the end and
+        /// when the content ends inside a tag.
         /// </summary>
         public Element getNextElement(int startPos)
         {
@@ -283,14 +289,15 @@ namespace quickBooker
             curPos++;
 
             int tagEndPos;
-            // The tag name includes a leading '/' for close tags, followed by ASCII letters only.
+            // The tag name includes a leading '/' for close tags, followed by ASCII letters and
+            // digits only.
             tagEndPos = curPos;
             if( curPos < content.Length && content[curPos] == '/' )
             {
                 curPos++;
             }
             // <a , <div
-            while( curPos < content.Length && ( content[curPos]>='a' && content[curPos] <= 'z' || content[curPos]>='A' && content[curPos] <= 'Z' ) )
+            while( curPos < content.Length && ( content[curPos]>='a' && content[curPos] <= 'z' || content[curPos]>='A' && content[curPos] <= 'Z' || content[curPos]>='0' && content[curPos] <= '9' ) )
             {
                 curPos++;
             }
@@ -311,7 +318,7 @@ namespace quickBooker
                         curPos++;
                     }
                     while( curPos < content.Length && content[curPos] != '"');
-                    string str = content.Substring( curStart, curPos-curStart+1 );
+                    string str = content.Substring( curStart, Math.Min(curPos+1, content.Length)-curStart );
                     str = str.Trim('"');
                     ary.Add( str );
                     curStart = curPos + 1; 
@@ -323,7 +330,7 @@ namespace quickBooker
                         curPos++;
                     }
                     while( curPos < content.Length && content[curPos] != '\'');
-                    string str = content.Substring( curStart, curPos-curStart+1 );
+                    string str = content.Substring( curStart, Math.Min(curPos+1, content.Length)-curStart );
                     str = str.Trim('\'');
                     ary.Add( str );
                     curStart = curPos + 1; 
@@ -349,6 +356,10 @@ namespace quickBooker
                 }
                 curPos++;
             }
+            if (curPos >= content.Length)
+            {
+                return null;
+            }
             string lastStr = content.Substring( curStart, curPos-curStart).Trim();
             if (lastStr.Length > 0)
             {
@@ -372,6 +383,11 @@ namespace quickBooker
                             ary.RemoveAt(i);
                         }
                         aryPos = ary.Count-1;
+                    }
+                    else
+                    {
+                        // An '=' with nothing on one side stays as an attribute name.
+                        aryPos--;
                     }
                 }
                 else

@@ -121,19 +121,24 @@ namespace quickBooker
         public async Task<string> download(string url, string outputPath)
         {
             // Creates any missing parent directories. File.Create replaces an existing file of the
-            // same name.
+            // same name. An error status throws before any file is written.
             Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
-            HttpClient httpClient = new HttpClient();
-            httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
-            double timeoutSeconds = 10;
-            httpClient.Timeout = System.TimeSpan.FromSeconds(timeoutSeconds);
-            HttpResponseMessage hrm = await httpClient.GetAsync(url);
-            using (var fileStream = File.Create(outputPath))
+            using (HttpClient httpClient = new HttpClient())
             {
-                using (var contents = await hrm.Content.ReadAsStreamAsync())
+                httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
+                double timeoutSeconds = 10;
+                httpClient.Timeout = System.TimeSpan.FromSeconds(timeoutSeconds);
+                using (HttpResponseMessage hrm = await httpClient.GetAsync(url))
                 {
-                    contents.CopyTo(fileStream);
-                    fileStream.Flush();
+                    hrm.EnsureSuccessStatusCode();
+                    using (var fileStream = File.Create(outputPath))
+                    {
+                        using (var contents = await hrm.Content.ReadAsStreamAsync())
+                        {
+                            contents.CopyTo(fileStream);
+                            fileStream.Flush();
+                        }
+                    }
                 }
             }
             return outputPath;
@@ -459,7 +464,9 @@ namespace quickBooker
             // getDownloadPath throws for a photo URL outside the download directory, before
             // anything is stored.
             string localPath = getDownloadPath(photoUrl);
-            this.download(photoUrl, localPath);
+            this.download(photoUrl, localPath).ContinueWith(
+                t => writeLog("photo download error: " + photoUrl + ", " + t.Exception.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
 
             Teacher teacher = new Teacher();
             teacher.teacher_id = teacherId;
@@ -483,8 +490,8 @@ namespace quickBooker
             string fromTime = Util.JsObjectGetProperty(jsObject, "from_time");
             string toDate = Util.JsObjectGetProperty(jsObject, "to_date");
             string toTime = Util.JsObjectGetProperty(jsObject, "to_time");
-            DateTime dateFromDate;
-            DateTime dateToDate;
+            DateTime dateFromDate = DateTime.MinValue;
+            DateTime dateToDate = DateTime.MinValue;
             DateTime? dtFromTime = null;
             DateTime? dtToTime = null;
             DateTime? dtFromDate = null;
@@ -544,12 +551,11 @@ namespace quickBooker
                 Int32.TryParse(items[1], out minutes);
                 dtToTime = Booking.DateNotSpecifiedValue + (new TimeSpan(0, hours, minutes, 0));
             }
-            if (fromDate.Length > 0)
+            if (fromDate.Trim().Length > 0)
             {
-                // The date passed the TryParse check above, but it is taken apart here as
-                // year/month/day separated by "/". Input in any other order or with other
-                // separators gives a different date or throws.
-                string[] items = fromDate.Split('/');
+                // The date that the TryParse check above read is taken apart here as
+                // year/month/day, so every form that TryParse accepts gives that date.
+                string[] items = dateFromDate.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture).Split('/');
                 int year;
                 Int32.TryParse(items[0], out year);
                 int month;
@@ -558,9 +564,9 @@ namespace quickBooker
                 Int32.TryParse(items[2], out day);
                 dtFromDate = new DateTime(year, month, day);
             }
-            if (toDate.Length > 0)
+            if (toDate.Trim().Length > 0)
             {
-                string[] items = toDate.Split('/');
+                string[] items = dateToDate.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture).Split('/');
                 int year;
                 Int32.TryParse(items[0], out year);
                 int month;
@@ -869,14 +875,19 @@ namespace quickBooker
 
             List<teacherInfo> teacherList = new List<teacherInfo>();
 
-            HttpClient httpClient = new HttpClient();
-            httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
-            double timeoutSeconds = 10;
-            httpClient.Timeout = System.TimeSpan.FromSeconds(timeoutSeconds);
+            string responseBody;
+            using (HttpClient httpClient = new HttpClient())
+            {
+                httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
+                double timeoutSeconds = 10;
+                httpClient.Timeout = System.TimeSpan.FromSeconds(timeoutSeconds);
 
-            string query = "?tag=1&sortTab2=4&data[tab2][free_word]=" + searchWord;
-            HttpResponseMessage response = await httpClient.GetAsync("http://eikaiwa.dmm.com/list/" + query);
-            string responseBody = await response.Content.ReadAsStringAsync();
+                string query = "?tag=1&sortTab2=4&data[tab2][free_word]=" + HttpUtility.UrlEncode(searchWord);
+                using (HttpResponseMessage response = await httpClient.GetAsync("http://eikaiwa.dmm.com/list/" + query))
+                {
+                    responseBody = await response.Content.ReadAsStringAsync();
+                }
+            }
             WebScraper body = new WebScraper(responseBody);
             body.cutOfBefore("<div class=\"schedules-list\">");
             body.removeTailFrom("<div class=\"list-capt\">");

@@ -51,6 +51,25 @@ namespace QuickBooker.Tests
         }
 
         [Fact]
+        public void RestartWaitsForTheRunningUpdateSoOnlyOneLoopRuns()
+        {
+            Harness h = new Harness();
+            h.context.setConfig("login_id", "me@example.org");
+            h.context.setConfig("login_password", "secret");
+            Ui.Run(() => h.processor.init());
+            BookingStatusChecker checker = (BookingStatusChecker)Harness.Field(Harness.Field(h.processor, "dummyScriptProcessor"), "statusChecker");
+            // 初回の生徒情報更新はブラウザの応答を待っている (このマシンでは時間切れで失敗する)
+            Harness.WaitFor(() => LastStatus(h) == "running");
+            checker.restart();
+            System.Collections.ICollection requests = (System.Collections.ICollection)Harness.Field(Harness.Field(h.context, "communicateBrowser"), "naviReqStack");
+            Harness.WaitFor(() => requests.Count == 0 && (long)Harness.Field(checker, "lastStudentInfoCheckTickSecond") != 0, 30);
+            System.Threading.Thread.Sleep(1000);
+            // 新しいループは前の更新と重ならず、失敗はその 1 回だけ
+            Assert.Equal(1, (int)Harness.Field(checker, "studentStatusCheckFailCount"));
+            checker.stop();
+        }
+
+        [Fact]
         public void StudentInfoUpdateWithoutAnAccountFailsAtOnce()
         {
             Harness h = new Harness(init: true);

@@ -32,6 +32,23 @@ namespace QuickBooker.Tests
         }
 
         [Fact]
+        public void ASubBrowserOpenedOverAnotherHidesItUntilItCloses()
+        {
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Ui.NewDataDir());
+            FormBooking form = Ui.Run(() => { FormBooking f = new FormBooking(); f.Show(); return f; });
+            Ui.Run(() =>
+            {
+                form.NewBrowser("teacher.html", "teacherSelected");
+                WebBrowser first = form.Controls.OfType<WebBrowser>().Last();
+                form.NewBrowser("teacher.html", "teacherSelected");
+                Assert.False(first.Visible);
+                form.CloseTopBrowser();
+                Assert.True(first.Visible);
+                form.Dispose();
+            });
+        }
+
+        [Fact]
         public void SettingsAreKeptByKey()
         {
             Harness h = new Harness();

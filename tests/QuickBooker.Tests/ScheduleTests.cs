@@ -139,6 +139,42 @@ namespace QuickBooker.Tests
         }
 
         [Fact]
+        public void PageParserUnwrapsTagsOfEveryShapeAndStopsAtBrokenOnes()
+        {
+            // 属性が 2 つ以上あるタグも外せる
+            WebScraper page = new WebScraper("<ul class=\"oneday\" id=\"d1\"><li class=\"date\">x</li></ul>");
+            Assert.Equal("ul", page.removeTopLevelTag());
+            Assert.Equal("<li class=\"date\">x</li>", page.getContent());
+            // 自己終了タグは前の文字ごと取り除かれる
+            page = new WebScraper("text <br />rest");
+            page.removeTopLevelTag();
+            Assert.Equal("rest", page.getContent());
+            // 値のない属性でも止まらず、途中で切れたタグは要素にならない
+            System.Threading.Tasks.Task<int> count = System.Threading.Tasks.Task.Run(
+                () => new WebScraper("<li class=>a</li><li class=\"b").topLevelToArray().Count);
+            Assert.True(count.Wait(5000));
+            Assert.Equal(1, count.Result);
+
+            // 読み込んだファイルは閉じられている
+            string file = Path.Combine(Ui.NewDataDir(), "page.html");
+            File.WriteAllText(file, "<p>a</p>");
+            new WebScraper().load(file);
+            File.WriteAllText(file, "<p>b</p>");
+        }
+
+        [Fact]
+        public void ABookedLessonIsStoredWithOrWithoutItsRule()
+        {
+            QucickBookerDatabase db = new QucickBookerDatabase(Path.Combine(Ui.NewDataDir(), "quickbooker.db"));
+            Assert.Equal(0, db.openDatabase());
+            Assert.Equal(0, db.initDatabase());
+            Assert.Equal(1, db.registerLesson(TEACHER, slotA));
+            Assert.Equal(1, db.registerLesson(TEACHER, slotB, 3));
+            Assert.Equal(1, db.deleteLesson(TEACHER, slotA));
+            db.closeDatabase();
+        }
+
+        [Fact]
         public void AMissingSoundFileIsSkippedAndMailThatCannotBeSentIsToldToTheUser()
         {
             Harness h = new Harness();

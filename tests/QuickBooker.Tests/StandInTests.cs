@@ -16,12 +16,12 @@ namespace QuickBooker.Tests
     {
         private static readonly string siteData = Environment.GetEnvironmentVariable("QB_SITE_DATA");
 
-        private static void WriteSite(string anna10, string anna1030)
+        private static void WriteSite(string anna10, string anna1030, string anna1030Date = "+1")
         {
             File.WriteAllText(siteData, @"{ ""teachers"": [
                 { ""id"": 1001, ""name_en"": ""Anna"", ""name_ja"": ""アンナ"", ""slots"": [
                     { ""date"": ""+1"", ""time"": ""10:00"", ""status"": """ + anna10 + @""" },
-                    { ""date"": ""+1"", ""time"": ""10:30"", ""status"": """ + anna1030 + @""" } ] },
+                    { ""date"": """ + anna1030Date + @""", ""time"": ""10:30"", ""status"": """ + anna1030 + @""" } ] },
                 { ""id"": 1002, ""name_en"": ""Ben"", ""name_ja"": ""ベン"", ""slots"": [] } ] }");
         }
 
@@ -44,6 +44,11 @@ namespace QuickBooker.Tests
             // 存在しない講師のページは取得エラーとして記録される
             checker.doScheduleUpdateOnce(1999);
             Harness.WaitFor(() => Harness.ReadLog().Contains("fetch error: http://eikaiwa.dmm.com/teacher/index/1999/"));
+
+            // 2月29日の列があっても、その講師のスケジュールは保存される
+            WriteSite("予約可", "予約可", "2月29日");
+            checker.doScheduleUpdateOnce(1001);
+            Harness.WaitFor(() => h.context.getScheduleList(1001).Any(s => s.start_time.Month == 2 && s.start_time.TimeOfDay == TimeSpan.FromHours(10.5)));
         }
 
         [Fact]
