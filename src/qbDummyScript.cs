@@ -530,13 +530,13 @@ namespace quickBooker
             }
             if (fromTime.Length > 0)
             {
-                // Times must be "H:mm"-style text with a colon. items[1] does not exist without
-                // one. A part that does not parse counts as 0.
+                // Times are "H:mm"-style text with a colon. A part that is missing or does not
+                // parse counts as 0.
                 string[] items = fromTime.Split(':');
                 int hours;
                 Int32.TryParse(items[0], out hours);
                 int minutes;
-                Int32.TryParse(items[1], out minutes);
+                Int32.TryParse(items.Length > 1 ? items[1] : "", out minutes);
                 // Only the time of day matters, so it is stored as an offset from
                 // Booking.DateNotSpecifiedValue. For example, "09:30" becomes that value plus
                 // 9h30m.
@@ -548,7 +548,7 @@ namespace quickBooker
                 int hours;
                 Int32.TryParse(items[0], out hours);
                 int minutes;
-                Int32.TryParse(items[1], out minutes);
+                Int32.TryParse(items.Length > 1 ? items[1] : "", out minutes);
                 dtToTime = Booking.DateNotSpecifiedValue + (new TimeSpan(0, hours, minutes, 0));
             }
             if (fromDate.Trim().Length > 0)
@@ -885,6 +885,8 @@ namespace quickBooker
                 string query = "?tag=1&sortTab2=4&data[tab2][free_word]=" + HttpUtility.UrlEncode(searchWord);
                 using (HttpResponseMessage response = await httpClient.GetAsync("http://eikaiwa.dmm.com/list/" + query))
                 {
+                    // An error page has no teacher list to parse.
+                    response.EnsureSuccessStatusCode();
                     responseBody = await response.Content.ReadAsStringAsync();
                 }
             }
