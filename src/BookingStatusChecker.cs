@@ -429,9 +429,10 @@ namespace quickBooker
                             Int32 targetMonth = Int32.Parse(m.Groups[1].Value);
                             Int32 targetDate = Int32.Parse(m.Groups[2].Value);
                             // February 29 becomes February 28 in a year that has no such day.
-                            DateTime prevYear = new DateTime(curYear - 1, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(curYear - 1, targetMonth)));
-                            DateTime currentYear = new DateTime(curYear, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(curYear, targetMonth)));
-                            DateTime nextYear = new DateTime(curYear + 1, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(curYear + 1, targetMonth)));
+                            Func<int, DateTime> monthDayIn = year => new DateTime(year, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(year, targetMonth)));
+                            DateTime prevYear = monthDayIn(curYear - 1);
+                            DateTime currentYear = monthDayIn(curYear);
+                            DateTime nextYear = monthDayIn(curYear + 1);
 
                             // The year is whichever of last, this or next year puts the month-day
                             // closest to now. For example, near year end, a month-day three days
