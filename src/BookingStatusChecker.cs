@@ -59,7 +59,7 @@ namespace quickBooker
         // 最後に講師の予約可状態更新を試みた時刻
         private long lastCheckedTickSecond = 0;
         // 最後に生徒情報更新に成功した時刻
-        private long lastStudentInforUpdateTickSecond = 0;
+        private long lastStudentInfoUpdateTickSecond = 0;
 
         /// <summary>
         /// コンストラクタ
@@ -243,7 +243,7 @@ namespace quickBooker
             // 300 s after any completed attempt. It stops once 4 failures have accumulated, and
             // only a success resets that count. For example, after a failure at second 4000 the
             // next try comes after second 4300.
-            if ( currentTickSecond - lastStudentInforUpdateTickSecond > studentInfoUpdatePeriod
+            if ( currentTickSecond - lastStudentInfoUpdateTickSecond > studentInfoUpdatePeriod
                 && currentTickSecond - lastStudentInfoCheckTickSecond > StudentStatusCheckMinInterval
                 && studentStatusCheckFailCount < StudentStatusCheckMaxRetry )
             {
@@ -254,7 +254,7 @@ namespace quickBooker
                     {
                         writeLog( "update student infomation successfully finished" );
                         // 前回更新からの時間 が間隔 period 以上
-                        lastStudentInforUpdateTickSecond = currentTickSecond;
+                        lastStudentInfoUpdateTickSecond = currentTickSecond;
                         studentStatusCheckFailCount = 0;
                     }
                     else
@@ -331,11 +331,11 @@ namespace quickBooker
         private async Task updateTeacherLessonSchedule(Int32 teacherId)
         {
             writeLog( "checking schedule. teacherId=" + teacherId );
-            WebScraper craper = new WebScraper();
+            WebScraper scraper = new WebScraper();
             String url = "http://eikaiwa.dmm.com/teacher/index/" + teacherId + "/";
             try
             {
-                await craper.fetch(url);
+                await scraper.fetch(url);
             }
             catch (Exception e)
             {
@@ -345,29 +345,29 @@ namespace quickBooker
                 return;
             }
 
-            QuickBookerOperationLog.writeDownloadFile(craper.getContent(), "teacherSchedule" + teacherId + ".html");
+            QuickBookerOperationLog.writeDownloadFile(scraper.getContent(), "teacherSchedule" + teacherId + ".html");
 
             // 講師情報を切り出す
-            craper.clipOut("<div class=\"area-schedules\">", "</div><!-- /area-schedules -->");
+            scraper.clipOut("<div class=\"area-schedules\">", "</div><!-- /area-schedules -->");
             // 不要な外側の情報を削除
-            craper.removeHeadTo("<div class=\"schedules-list\">");
-            craper.removeTailFrom("</div><!-- /schedules-list -->");
+            scraper.removeHeadTo("<div class=\"schedules-list\">");
+            scraper.removeTailFrom("</div><!-- /schedules-list -->");
 
             // TRタグをリストにして出力
-            List<String> trList = craper.topLevelToArray();
+            List<String> trList = scraper.topLevelToArray();
 
             // table データをリストを要素に持つリストとして出力
             List<List<String>> tableList = new List<List<string>>();
-            foreach (string trContenet in trList)
+            foreach (string trContent in trList)
             {
-                WebScraper wss = new WebScraper(trContenet);
+                WebScraper wss = new WebScraper(trContent);
                 wss.removeTopLevelTag();                                    // TR タグを削除して 中身の TD タグのリストにする
                 List<String> tdList = wss.topLevelToArray();
                 List<String> dataRow = new List<string>();
-                foreach (string tdContenet in tdList)
+                foreach (string tdContent in tdList)
                 {
                     // TDの中の文字列だけにする
-                    WebScraper wscd = new WebScraper(tdContenet);
+                    WebScraper wscd = new WebScraper(tdContent);
                     String data = wscd.getText();
                     dataRow.Add(data);
                 }

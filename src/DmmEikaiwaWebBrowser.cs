@@ -19,7 +19,7 @@ namespace quickBooker
         const string TEACHER_BOOK_URL_PREFIX = @"http://eikaiwa.dmm.com/book/index/";
         const string TEACHER_BOOKED_URL_PREFIX = @"http://eikaiwa.dmm.com/book/book/";
         const string CLEAR_CURRENT_DOCUMENT_URL = @"about:blank";
-        const int NAVIGATION_TIMEOUT_SECOUND = 10;
+        const int NAVIGATION_TIMEOUT_SECOND = 10;
         object browserSync = new object();
         private string loginId;
         private string password;
@@ -223,7 +223,7 @@ namespace quickBooker
                 // MinValue marks that no navigation has been seen yet. OnNavigating overwrites it.
                 // The task below waits for the first navigation, then for 3 quiet seconds with no
                 // further navigation, before the form is filled in. When no navigation comes
-                // within NAVIGATION_TIMEOUT_SECOUND seconds, the request stack is aborted.
+                // within NAVIGATION_TIMEOUT_SECOND seconds, the request stack is aborted.
                 lastJavascriptLoadTime = DateTime.MinValue;
 
                 var javascriptLoadAwaitTask = Task.Run(() =>
@@ -231,7 +231,7 @@ namespace quickBooker
                     writeLog("Wait for stating javascript execution : " + e.Url.ToString());
                     DateTime waitStartTime = DateTime.Now;
                     while (lastJavascriptLoadTime == DateTime.MinValue
-                        && DateTime.Now - waitStartTime < TimeSpan.FromSeconds(NAVIGATION_TIMEOUT_SECOUND)) Thread.Sleep(1);
+                        && DateTime.Now - waitStartTime < TimeSpan.FromSeconds(NAVIGATION_TIMEOUT_SECOND)) Thread.Sleep(1);
                     if (lastJavascriptLoadTime == DateTime.MinValue)
                     {
                         writeLog("Navigation Timeout");
@@ -273,11 +273,11 @@ namespace quickBooker
             this.documentCompleteEvent = completeEvent;
 
             // Watches the current navigation. It checks once a second and aborts the whole request
-            // stack once more than NAVIGATION_TIMEOUT_SECOUND seconds pass without
+            // stack once more than NAVIGATION_TIMEOUT_SECOND seconds pass without
             // documentCompleteEvent being set, so the abort lands between about 10 and 11 seconds.
             Task<bool> t2 = Task.Run(() =>
             {
-                TimeSpan span = new TimeSpan(/*hour*/0, /*minute*/0,/*second*/DmmEikaiwaWebBrowser.NAVIGATION_TIMEOUT_SECOUND);
+                TimeSpan span = new TimeSpan(/*hour*/0, /*minute*/0,/*second*/DmmEikaiwaWebBrowser.NAVIGATION_TIMEOUT_SECOND);
                 while (completeEvent.WaitOne(1000) == false)
                 {
                     if ((DateTime.Now - NavigationStartTime) > span)

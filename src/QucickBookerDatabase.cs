@@ -466,7 +466,7 @@ namespace quickBooker
 
 	        return res;
         }
-        public List<ScheduleChangeLog> selectScheduleChangeLog(int teacherId, DateTime fromtTime, DateTime toTime) 
+        public List<ScheduleChangeLog> selectScheduleChangeLog(int teacherId, DateTime fromTime, DateTime toTime) 
         {
 	        List<ScheduleChangeLog> list = new List<ScheduleChangeLog>();
 	
@@ -487,7 +487,7 @@ namespace quickBooker
                                 update_time < strftime('%s','{2}')
                             ORDER BY update_time;
                         ",
-                        teacherId, fromtTime.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"), toTime.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"));
+                        teacherId, fromTime.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"), toTime.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"));
 
 			        try
 			        {
@@ -944,7 +944,7 @@ namespace quickBooker
         /// </summary>
         public Teacher selectTeacherInfo(int teacherId) 
         {
-	        Teacher teaher_data = new Teacher();
+	        Teacher teacher_data = new Teacher();
 
 	        lock (dbSync)
 	        {
@@ -958,11 +958,11 @@ namespace quickBooker
 				
 				        if (sqlite_datareader.Read()) 
 				        {
-					        teaher_data.teacher_id = Convert.ToInt32(sqlite_datareader["teacher_id"].ToString());
-					        teaher_data.name = sqlite_datareader["name"].ToString();
-					        teaher_data.name_ja = sqlite_datareader["name_ja"].ToString();
-					        teaher_data.image_path = sqlite_datareader["image_path"].ToString();
-					        teaher_data.teacher_status = Convert.ToInt32(sqlite_datareader["teacher_status"].ToString());
+					        teacher_data.teacher_id = Convert.ToInt32(sqlite_datareader["teacher_id"].ToString());
+					        teacher_data.name = sqlite_datareader["name"].ToString();
+					        teacher_data.name_ja = sqlite_datareader["name_ja"].ToString();
+					        teacher_data.image_path = sqlite_datareader["image_path"].ToString();
+					        teacher_data.teacher_status = Convert.ToInt32(sqlite_datareader["teacher_status"].ToString());
 				        }
 				        sqlite_datareader.Close();
 			        }
@@ -973,7 +973,7 @@ namespace quickBooker
 		        }
 	        }
 
-	        return teaher_data;
+	        return teacher_data;
         }
 
         public int registerConfig(string key, string value) 

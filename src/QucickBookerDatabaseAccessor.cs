@@ -99,7 +99,7 @@ namespace quickBooker
             // Set before the thread exists, so status does not read STOPPED between a restart and
             // the thread's first step.
             status = TaskStatus.STARTING;
-            accessorThread = new Thread(new ParameterizedThreadStart(this.dbAccesssor));
+            accessorThread = new Thread(new ParameterizedThreadStart(this.dbAccessor));
             // A background thread, so the program ends when its window closes.
             accessorThread.IsBackground = true;
             accessorThread.Start(databasePath);
@@ -141,7 +141,7 @@ namespace quickBooker
         /// DBアクセス・スレッド
         /// </summary>
         /// <param name="dbpathObj"></param>
-        private void dbAccesssor( object dbpathObj )
+        private void dbAccessor( object dbpathObj )
         {
             String dbPath = (String)dbpathObj;
 
@@ -564,15 +564,15 @@ namespace quickBooker
         /// ScheduleChangeLog テーブルから取得
         /// </summary>
         /// <param name="teacherId">この講師IDと一致したレコードを返す</param>
-        /// <param name="fromtTime">ScheduleChangeLog.start_time が指定日時以降のレコードを返す</param>
+        /// <param name="fromTime">ScheduleChangeLog.start_time が指定日時以降のレコードを返す</param>
         /// <param name="toTime">ScheduleChangeLog.start_time が指定日時以前のレコードを返す</param>
         /// <returns>ScheduleChangeLog のリスト</returns>
-        public List<ScheduleChangeLog> selectScheduleChangeLog(int teacherId, DateTime fromtTime, DateTime toTime)
+        public List<ScheduleChangeLog> selectScheduleChangeLog(int teacherId, DateTime fromTime, DateTime toTime)
         {
             DatabaseRequest req = new DatabaseRequest(DatabaseRequest.Function.selectScheduleChangeLog);
 
             req.appendParameter(teacherId);
-            req.appendParameter(fromtTime);
+            req.appendParameter(fromTime);
             req.appendParameter(toTime);
             addRequest(req);
 

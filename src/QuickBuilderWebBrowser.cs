@@ -532,16 +532,16 @@ namespace quickBooker
 
         int confirmBooking()
         {
-            HtmlElement confirmBottom = null;
+            HtmlElement confirmButton = null;
             foreach (HtmlElement elem in Document.GetElementsByTagName("button"))
             {
                 if (string.Compare(elem.GetAttribute("type"), "submit", true) == 0)
                 {
-                    confirmBottom = elem;
+                    confirmButton = elem;
                     break;
                 }
             }
-            if (confirmBottom == null)
+            if (confirmButton == null)
             {
                 writeLog("Confirm button in confirm page not found.");
                 return -1;
@@ -549,7 +549,7 @@ namespace quickBooker
 
 
             writeLog("try to confirm target lesson");
-            confirmBottom.InvokeMember("click");
+            confirmButton.InvokeMember("click");
             waitForCompletion();
             QuickBookerOperationLog.writeDownloadFile(DocumentText, "bookingConfirmPage.html");
 

@@ -97,7 +97,7 @@ namespace quickBooker
         /// <summary>
         /// Keeps the marker and everything after it.
         /// </summary>
-        public void cutOfBefore( string startStr )
+        public void cutOffBefore( string startStr )
         {
             int  startPos = content.IndexOf( startStr );
             if( startPos >= 0 )
@@ -105,7 +105,7 @@ namespace quickBooker
                 content = content.Substring( startPos );
             }
         }
-        public void cutOfAfter( string startStr )
+        public void cutOffAfter( string startStr )
         {
         }
         

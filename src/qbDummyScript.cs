@@ -152,7 +152,7 @@ namespace quickBooker
             string retval = "";
             if (string.Compare(msg, "debug", true) == 0)
             {
-                retval = debugProceure(msg);
+                retval = debugProcedure(msg);
             }
             else if (string.Compare(msg, "showBrowser", true) == 0)
             {
@@ -891,7 +891,7 @@ namespace quickBooker
                 }
             }
             WebScraper body = new WebScraper(responseBody);
-            body.cutOfBefore("<div class=\"schedules-list\">");
+            body.cutOffBefore("<div class=\"schedules-list\">");
             body.removeTailFrom("<div class=\"list-capt\">");
             foreach (string line in body.topLevelToArray())
             {
@@ -1008,7 +1008,7 @@ namespace quickBooker
             return context.makeJsAssociativeArray(userInfo);
         }
 
-        private string debugProceure(string msg)
+        private string debugProcedure(string msg)
         {
             context.contextTest();
             return "";
