@@ -303,7 +303,7 @@ namespace quickBooker
         private async Task startUpdateLessonSchedule(Int32 teacherId)
         {
             // Waits for a slot in 300 ms steps with no upper limit, logging each step that fails.
-            while ( false == updateLessonPool.WaitOne(StudentStatusCheckMinInterval) )
+            while ( false == updateLessonPool.WaitOne(300) )
             {
                 writeLog( "Waiting semaphore for teacherId=" + teacherId );
             }
@@ -427,9 +427,9 @@ namespace quickBooker
                         {
                             Int32 curYear = DateTime.Now.Year;
                             Int32 targetMonth = Int32.Parse(m.Groups[1].Value);
-                            Int32 targetDate = Int32.Parse(m.Groups[2].Value);
+                            Int32 targetDay = Int32.Parse(m.Groups[2].Value);
                             // February 29 becomes February 28 in a year that has no such day.
-                            Func<int, DateTime> monthDayIn = year => new DateTime(year, targetMonth, Math.Min(targetDate, DateTime.DaysInMonth(year, targetMonth)));
+                            Func<int, DateTime> monthDayIn = year => new DateTime(year, targetMonth, Math.Min(targetDay, DateTime.DaysInMonth(year, targetMonth)));
                             DateTime prevYear = monthDayIn(curYear - 1);
                             DateTime currentYear = monthDayIn(curYear);
                             DateTime nextYear = monthDayIn(curYear + 1);

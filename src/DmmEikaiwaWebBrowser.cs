@@ -266,7 +266,7 @@ namespace quickBooker
         }
         private void prepareNavigate()
         {
-            DateTime NavigationStartTime = DateTime.Now;
+            DateTime navigationStartTime = DateTime.Now;
             // The watcher keeps its own event, so a later navigation's event is neither waited on
             // nor cleared by it.
             ManualResetEvent completeEvent = new ManualResetEvent(false);
@@ -275,12 +275,12 @@ namespace quickBooker
             // Watches the current navigation. It checks once a second and aborts the whole request
             // stack once more than NAVIGATION_TIMEOUT_SECOND seconds pass without
             // documentCompleteEvent being set, so the abort lands between about 10 and 11 seconds.
-            Task<bool> t2 = Task.Run(() =>
+            Task.Run(() =>
             {
                 TimeSpan span = new TimeSpan(/*hour*/0, /*minute*/0,/*second*/DmmEikaiwaWebBrowser.NAVIGATION_TIMEOUT_SECOND);
                 while (completeEvent.WaitOne(1000) == false)
                 {
-                    if ((DateTime.Now - NavigationStartTime) > span)
+                    if ((DateTime.Now - navigationStartTime) > span)
                     {
                         writeLog("Navigation Timeout");
                         this.abort();

@@ -88,11 +88,11 @@ namespace quickBooker
             lock (syncLogFile)
             {
                 string date = DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss]");
-                int processId = Thread.CurrentThread.ManagedThreadId;
-                int threadId = AppDomain.GetCurrentThreadId();
-                string pid = "{" + threadId.ToString() + "," + processId.ToString() + "}";
+                int managedThreadId = Thread.CurrentThread.ManagedThreadId;
+                int osThreadId = AppDomain.GetCurrentThreadId();
+                string threadIds = "{" + osThreadId.ToString() + "," + managedThreadId.ToString() + "}";
                 StreamWriter logSw = new StreamWriter(logFile, true);
-                logSw.WriteLine(date + pid + " " + msg);
+                logSw.WriteLine(date + threadIds + " " + msg);
                 logSw.Close();
             }
         }

@@ -282,8 +282,8 @@ namespace quickBooker
                         Match match = re.Match(url);
                         if (match.Success)
                         {
-                            string iLessonId = match.Groups[1].Value;
-                            stuinfo.lessonIds.Add(iLessonId);
+                            string lessonId = match.Groups[1].Value;
+                            stuinfo.lessonIds.Add(lessonId);
                         }
                     }
                 }

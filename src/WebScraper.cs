@@ -288,10 +288,10 @@ namespace quickBooker
             // <,/
             curPos++;
 
-            int tagEndPos;
+            int tagStartPos;
             // The tag name includes a leading '/' for close tags, followed by ASCII letters and
             // digits only.
-            tagEndPos = curPos;
+            tagStartPos = curPos;
             if( curPos < content.Length && content[curPos] == '/' )
             {
                 curPos++;
@@ -301,7 +301,7 @@ namespace quickBooker
             {
                 curPos++;
             }
-            string tag = content.Substring( tagEndPos, curPos-tagEndPos);
+            string tag = content.Substring( tagStartPos, curPos-tagStartPos);
 
             // Split Attirbutes
             List<string> ary = new List<string>();

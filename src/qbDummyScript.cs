@@ -313,14 +313,14 @@ namespace quickBooker
                     }
                     break;
                 case "check_login_account":
-                    string ID = context.getLoginId();
+                    string loginId = context.getLoginId();
                     // When the licence fixes the login ID, the ID sent by the page is ignored.
                     if (context.currentLicenseIsLoginIdFixed() == false)
                     {
-                        ID = Util.JsObjectGetProperty(jsObject, "login_id");
+                        loginId = Util.JsObjectGetProperty(jsObject, "login_id");
                     }
                     string password = Util.JsObjectGetProperty(jsObject, "login_password");
-                    context.checkLoginAccount(ID, password);
+                    context.checkLoginAccount(loginId, password);
                     break;
                 case "remove_login_account":
                     {
