@@ -219,9 +219,9 @@ namespace quickBooker
                 List<Int32> teacherList = new List<int>();
                 foreach( Booking book in bookingList )
                 {
-                    // Bookings with booking_flag 0 are skipped. Each teacher is listed once,
+                    // Inactive bookings are skipped. Each teacher is listed once,
                     // however many bookings name them.
-                    if (book.booking_flag == 0)
+                    if (book.booking_flag == Booking.BOOKING_FLAG.INACTIVE)
                     {
                         continue;
                     }

@@ -122,11 +122,11 @@ namespace quickBooker
                 tag = m.Groups[2].Value;
 
                 // comment 
-                if( aTag.Substring(1,3) == "!--" )
+                if( aTag.Substring(1,3) == Element.CommentTag )
                 {
                     // Drops the leading text together with the whole comment match.
                     content = content.Substring(m.Groups[0].Length);
-                    tag = "!--";
+                    tag = Element.CommentTag;
                 }
                 // close tag "..../>" 
                 else if( aTag.EndsWith("/>"))
@@ -245,7 +245,7 @@ namespace quickBooker
                 startPos += ele.text.Length;
             }
             // ignore text node & comment node
-            while( ele.tag.Length == 0 || ele.tag == "!--");
+            while( ele.tag.Length == 0 || ele.tag == Element.CommentTag);
 
             return ele;
         }
@@ -281,7 +281,7 @@ namespace quickBooker
                     curPos++;
                 }
                 // The comment text stops before the closing "-->".
-                return new Element( startPos, "!--", content.Substring( startPos, curPos - startPos ), null );
+                return new Element( startPos, Element.CommentTag, content.Substring( startPos, curPos - startPos ), null );
             }
 
             // *** tag node ***

@@ -50,11 +50,11 @@ namespace quickBooker
             }
             if (this.context.currentLicenseIsAdvertiseEnabled() == false)
             {
-                this.context.SendMessage(2, "off");
+                this.context.SendMessage(FormBooking.MESSAGE_TYPE_SET_ADVERTISE_MODE, "off");
             }
             else
             {
-                this.context.SendMessage(2, "on");
+                this.context.SendMessage(FormBooking.MESSAGE_TYPE_SET_ADVERTISE_MODE, "on");
             }
         }
 
