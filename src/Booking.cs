@@ -233,32 +233,31 @@ namespace quickBooker
             }
             else
             {
-                RELATIVE_DAYS d = relative_days;
-                if ((d & RELATIVE_DAYS.TODAY) != 0)
+                if ((relative_days & RELATIVE_DAYS.TODAY) != 0)
                 {
                     str += "当日";
                 }
-                if ((d & RELATIVE_DAYS.TOMORROW) != 0)
+                if ((relative_days & RELATIVE_DAYS.TOMORROW) != 0)
                 {
                     str += "翌日";
                 }
-                if ((d & RELATIVE_DAYS.DAY3) != 0)
+                if ((relative_days & RELATIVE_DAYS.DAY3) != 0)
                 {
                     str += "翌々日";
                 }
-                if ((d & RELATIVE_DAYS.DAY4) != 0)
+                if ((relative_days & RELATIVE_DAYS.DAY4) != 0)
                 {
                     str += "3日後";
                 }
-                if ((d & RELATIVE_DAYS.DAY5) != 0)
+                if ((relative_days & RELATIVE_DAYS.DAY5) != 0)
                 {
                     str += "4日後";
                 }
-                if ((d & RELATIVE_DAYS.DAY6) != 0)
+                if ((relative_days & RELATIVE_DAYS.DAY6) != 0)
                 {
                     str += "5日後";
                 }
-                if ((d & RELATIVE_DAYS.DAY7) != 0)
+                if ((relative_days & RELATIVE_DAYS.DAY7) != 0)
                 {
                     str += "6日後";
                 }
@@ -270,11 +269,9 @@ namespace quickBooker
         public string getFromDateString()
         {
             if (from_date == null) { return ""; }
-            DateTime? _from_date = from_date;
             // The time part is dropped. The '/' in the format becomes the current culture's date
             // separator.
-            _from_date = _from_date.Value.Date;
-            return _from_date.Value.ToString("yyyy/MM/dd");
+            return from_date.Value.Date.ToString("yyyy/MM/dd");
         }
 
         public string getFromTimeString()
@@ -287,9 +284,7 @@ namespace quickBooker
         public string getToDateString()
         {
             if (to_date == null) { return ""; }
-            DateTime? _to_date = to_date;
-            _to_date = _to_date.Value.Date;
-            return _to_date.Value.ToString("yyyy/MM/dd");
+            return to_date.Value.Date.ToString("yyyy/MM/dd");
         }
 
         public string getToTimeString()

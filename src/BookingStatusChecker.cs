@@ -414,8 +414,7 @@ namespace quickBooker
             List<Schedule> scheduleList = new List<Schedule>();
             foreach (List<String> row in tableList )
             {
-                String dateStr = row[0];
-                String date = dateStr;
+                String date = row[0];
                 for (int col = 1; col < row.Count; col++)
                 {
                     DateTime baseTime;

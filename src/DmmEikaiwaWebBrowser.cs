@@ -398,9 +398,8 @@ namespace quickBooker
         }
         private void parse()
         {
-            NaviRequest req;
-            req = this.getCurrentRequest();
-            writeLog("parsing for request: " + (string)req.getRequestInfo());
+            NaviRequest req = this.getCurrentRequest();
+            writeLog("parsing for request: " + req.getRequestInfo());
             switch (req.naviStat)
             {
                 case NaviRequest.NaviStatus.StatusUpdateClearDocument:
@@ -708,8 +707,7 @@ namespace quickBooker
             {
                 if (itemElement.GetAttribute("className") == "name")
                 {
-                    var s = itemElement.InnerText;
-                    info.nickName = s.Replace("さま", "").Trim();
+                    info.nickName = itemElement.InnerText.Replace("さま", "").Trim();
                 }
                 else if (itemElement.GetAttribute("className") == "side-current-course")
                 {
@@ -814,8 +812,7 @@ namespace quickBooker
                         Match match = reg.Match(content.GetAttribute("href").Trim());
                         if (match.Success)
                         {
-                            var s = match.Groups[1].Value;
-                            info.lessonIds.Add(s);
+                            info.lessonIds.Add(match.Groups[1].Value);
                         }
                     }
                 }

@@ -202,8 +202,7 @@ namespace quickBooker
             if (subBrowserStack.Count > 0)
             {
                 //一個前のサブブラウザを隠す
-                var peek = subBrowserStack.Peek();
-                peek.Visible = false;
+                subBrowserStack.Peek().Visible = false;
             }
             else {
                 //メインブラウザを隠す
@@ -216,9 +215,8 @@ namespace quickBooker
         private void updateAd()
         {
             var http = new HttpClient();
-            double d = 10.0;
             // A 10 second limit, because the caller waits on the result synchronously.
-            http.Timeout = TimeSpan.FromSeconds(d);
+            http.Timeout = TimeSpan.FromSeconds(10);
 
             string url = "http://www.booking-ads.example/api/ft/ad/";
             var adInfo = new Dictionary<string, string>();
@@ -231,7 +229,7 @@ namespace quickBooker
                 var task = http.GetStringAsync(url);
                 task.Wait();
                 // デシリアライズ
-                adInfo = (Dictionary<string, string>)JsonConvert.DeserializeObject(task.Result, typeof(Dictionary<string, string>));
+                adInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(task.Result);
             }catch(Exception)
             {
                 //ネットワーク接続ができないこともままある
@@ -412,8 +410,7 @@ namespace quickBooker
             if (_skipOnce) { _skipOnce = false; return; }
             _skipOnce = true;
             
-            var key = e.KeyCode;
-            if (hc.check(key))
+            if (hc.check(e.KeyCode))
             {
                 buttonComBrowser.Visible = true;
             }

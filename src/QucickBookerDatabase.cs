@@ -577,8 +577,7 @@ namespace quickBooker
         {
 	        // Returns SQL text, not a value: the UTC time as whole Unix seconds. Milliseconds are
 	        // dropped, so 10:00:00.900 and 10:00:00.100 map to the same stored second.
-	        string date_str = "strftime('%s', '" + dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") + "')";
-	        return date_str;
+	        return "strftime('%s', '" + dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") + "')";
         }
         public int registerBookingConfig(Booking bookingConfig) 
         {
@@ -782,7 +781,7 @@ namespace quickBooker
         /// </summary>
         public void changeBookingPriority(int bookingId, int newIndex)
         {
-	        int curIndex = ((int)selectBookingInfo(bookingId).priority / priorityGap) - 1;
+	        int curIndex = (selectBookingInfo(bookingId).priority / priorityGap) - 1;
 
 	        int new_priority = priorityGap * newIndex + 1;
 	        // Moving down needs one extra gap because the row leaves its old place and the rows

@@ -282,8 +282,7 @@ namespace quickBooker
                         Match match = re.Match(url);
                         if (match.Success)
                         {
-                            string lessonId = match.Groups[1].Value;
-                            stuinfo.lessonIds.Add(lessonId);
+                            stuinfo.lessonIds.Add(match.Groups[1].Value);
                         }
                     }
                 }

@@ -42,17 +42,15 @@ namespace quickBooker
                     client.Connect(this.smtpServer, this.smtpPort, this.secureOption);
                     client.Authenticate(this.smtpUserId, smtpPassword);
 
-                    var bodyString = message;
-
-                    var message2 = new MimeKit.MimeMessage();
+                    var mimeMessage = new MimeKit.MimeMessage();
                     var body = new MimeKit.BodyBuilder();
-                    message2.From.Add(new MimeKit.MailboxAddress("", this.fromAddress));
-                    message2.To.Add(new MimeKit.MailboxAddress("", toAddress));
-                    message2.Subject = subject;
-                    body.TextBody = bodyString;
-                    message2.Body = body.ToMessageBody();
+                    mimeMessage.From.Add(new MimeKit.MailboxAddress("", this.fromAddress));
+                    mimeMessage.To.Add(new MimeKit.MailboxAddress("", toAddress));
+                    mimeMessage.Subject = subject;
+                    body.TextBody = message;
+                    mimeMessage.Body = body.ToMessageBody();
                     // メールを送信する
-                    client.Send(message2);
+                    client.Send(mimeMessage);
                     client.Disconnect(true);
                 }
             }

@@ -75,17 +75,15 @@ namespace quickBooker
                     client.Connect(smtpServer, smtpPort, MailKit.Security.SecureSocketOptions.SslOnConnect);
                     client.Authenticate(smtpUserId, smtpPassword);
 
-                    var bodyString = message;
-
-                    var message2 = new MimeKit.MimeMessage();
+                    var mimeMessage = new MimeKit.MimeMessage();
                     var body = new MimeKit.BodyBuilder();
-                    message2.From.Add(new MimeKit.MailboxAddress("", fromAddress));
-                    message2.To.Add(new MimeKit.MailboxAddress("", toAddress));
-                    message2.Subject = subject;
-                    body.TextBody = bodyString;
-                    message2.Body = body.ToMessageBody();
+                    mimeMessage.From.Add(new MimeKit.MailboxAddress("", fromAddress));
+                    mimeMessage.To.Add(new MimeKit.MailboxAddress("", toAddress));
+                    mimeMessage.Subject = subject;
+                    body.TextBody = message;
+                    mimeMessage.Body = body.ToMessageBody();
                     // メールを送信する
-                    client.Send(message2);
+                    client.Send(mimeMessage);
                     client.Disconnect(true);
                 }
             }

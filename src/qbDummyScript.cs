@@ -126,8 +126,7 @@ namespace quickBooker
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
-                double timeoutSeconds = 10;
-                httpClient.Timeout = System.TimeSpan.FromSeconds(timeoutSeconds);
+                httpClient.Timeout = TimeSpan.FromSeconds(10);
                 using (HttpResponseMessage hrm = await httpClient.GetAsync(url))
                 {
                     hrm.EnsureSuccessStatusCode();
@@ -228,7 +227,7 @@ namespace quickBooker
                     break;
                 case "search_teacher":
                     {
-                        string searchWord = (Util.JsObjectGetProperty(jsObject, "search_word")).ToString();
+                        string searchWord = Util.JsObjectGetProperty(jsObject, "search_word");
                         // searchTeacher is async, so retval is the Task, not the teachers. The
                         // results reach the page through insertTeacher calls.
                         retval = this.searchTeacher(searchWord);
@@ -669,7 +668,6 @@ namespace quickBooker
         {
             int teacher_id;
             int booking_id;
-            object result = "";
             Int32.TryParse(Util.JsObjectGetProperty(jsObject, "teacher_id"), out teacher_id);
             Int32.TryParse(Util.JsObjectGetProperty(jsObject, "booking_id"), out booking_id);
 
@@ -705,8 +703,7 @@ namespace quickBooker
             if (dates.Count == 0)
             {
                 // With no dates the page still gets an empty array, so __tmp is always reset.
-                result = context.CallJsFunction("eval", "__tmp=[];");
-                return result;
+                return context.CallJsFunction("eval", "__tmp=[];");
             }
             dates.Sort();
             List<string> allrows = new List<string>();
@@ -761,8 +758,7 @@ namespace quickBooker
             }
 
             string rowstr = "__tmp=[" + string.Join(",", allrows) + "];";
-            result = context.CallJsFunction("eval", rowstr);
-            return result;
+            return context.CallJsFunction("eval", rowstr);
         }
 
         private object getScheduleUpdateHistory(object jsObject)
@@ -879,8 +875,7 @@ namespace quickBooker
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
-                double timeoutSeconds = 10;
-                httpClient.Timeout = System.TimeSpan.FromSeconds(timeoutSeconds);
+                httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 string query = "?tag=1&sortTab2=4&data[tab2][free_word]=" + HttpUtility.UrlEncode(searchWord);
                 using (HttpResponseMessage response = await httpClient.GetAsync("http://eikaiwa.dmm.com/list/" + query))
