@@ -360,15 +360,15 @@ namespace quickBooker
             List<List<String>> tableList = new List<List<string>>();
             foreach (string trContent in trList)
             {
-                WebScraper wss = new WebScraper(trContent);
-                wss.removeTopLevelTag();                                    // TR タグを削除して 中身の TD タグのリストにする
-                List<String> tdList = wss.topLevelToArray();
+                WebScraper trScraper = new WebScraper(trContent);
+                trScraper.removeTopLevelTag();                                    // TR タグを削除して 中身の TD タグのリストにする
+                List<String> tdList = trScraper.topLevelToArray();
                 List<String> dataRow = new List<string>();
                 foreach (string tdContent in tdList)
                 {
                     // TDの中の文字列だけにする
-                    WebScraper wscd = new WebScraper(tdContent);
-                    String data = wscd.getText();
+                    WebScraper tdScraper = new WebScraper(tdContent);
+                    String data = tdScraper.getText();
                     dataRow.Add(data);
                 }
                 tableList.Add(dataRow);

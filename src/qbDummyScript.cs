@@ -127,12 +127,12 @@ namespace quickBooker
             {
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", "ja-JP");
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
-                using (HttpResponseMessage hrm = await httpClient.GetAsync(url))
+                using (HttpResponseMessage response = await httpClient.GetAsync(url))
                 {
-                    hrm.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
                     using (var fileStream = File.Create(outputPath))
                     {
-                        using (var contents = await hrm.Content.ReadAsStreamAsync())
+                        using (var contents = await response.Content.ReadAsStreamAsync())
                         {
                             contents.CopyTo(fileStream);
                             fileStream.Flush();
@@ -918,18 +918,18 @@ namespace quickBooker
                     {
                         if (pElement.getAttribute("class").ToLower().CompareTo("en_name") == 0)
                         {
-                            Element nextse = bookingInfo.getNextElement(pElement.endPosition());
-                            if (nextse != null)
+                            Element nextElement = bookingInfo.getNextElement(pElement.endPosition());
+                            if (nextElement != null)
                             {
-                                info.enName = nextse.text;
+                                info.enName = nextElement.text;
                             }
                         }
                         if (pElement.getAttribute("class").ToLower().CompareTo("jp_name") == 0)
                         {
-                            Element nextse = bookingInfo.getNextElement(pElement.endPosition());
-                            if (nextse != null)
+                            Element nextElement = bookingInfo.getNextElement(pElement.endPosition());
+                            if (nextElement != null)
                             {
-                                info.jpName = nextse.text;
+                                info.jpName = nextElement.text;
                             }
                         }
                         pElement = bookingInfo.findTag(pElement.endPosition(), "p");
